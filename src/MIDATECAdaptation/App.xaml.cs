@@ -7,6 +7,11 @@ namespace MidaNia
     /// </summary>
     public partial class App : Application
     {
+        public App()
+        {
+            // Before MainWindow first needs K4os.Hash.xxHash, which the exe carries as a resource
+            EmbeddedAssemblyLoader.Initialize();
+        }
     }
 
 }

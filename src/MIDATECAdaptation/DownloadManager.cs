@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.IO;
 using System.Threading;
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using K4os.Hash.xxHash;
@@ -16,6 +17,75 @@ namespace MidaNia
         public long size;
         public string hash;
     }
+
+    // Sums the files' download percents into one (downloaded, total) report, passed on at most once per interval
+    public class MultiFileDownloadProgress
+    {
+        private readonly long totalSize;
+        private readonly IProgress<(long downloaded, long total)> totalProgress;
+        private readonly TimeSpan interval;
+        private readonly Stopwatch sinceLastReport = new Stopwatch();
+        private readonly object syncRoot = new object();
+        private long downloaded;
+
+        public MultiFileDownloadProgress(long totalSize, IProgress<(long downloaded, long total)> totalProgress, TimeSpan interval)
+        {
+            this.totalSize = totalSize;
+            this.totalProgress = totalProgress;
+            this.interval = interval;
+        }
+
+        public IProgress<double> CreateFileProgress(long size)
+        {
+            return new FileProgress(this, size);
+        }
+
+        public void ForceReport()
+        {
+            lock (syncRoot)
+            {
+                PassOn();
+            }
+        }
+
+        private void Update(FileProgress file, long bytes)
+        {
+            lock (syncRoot)
+            {
+                downloaded += bytes - file.bytes;
+                file.bytes = bytes;
+                if (!sinceLastReport.IsRunning || sinceLastReport.Elapsed >= interval)
+                {
+                    PassOn();
+                }
+            }
+        }
+
+        private void PassOn()
+        {
+            sinceLastReport.Restart();
+            totalProgress.Report((downloaded, totalSize));
+        }
+
+        private class FileProgress : IProgress<double>
+        {
+            private readonly MultiFileDownloadProgress owner;
+            private readonly long size;
+            internal long bytes;
+
+            internal FileProgress(MultiFileDownloadProgress owner, long size)
+            {
+                this.owner = owner;
+                this.size = size;
+            }
+
+            public void Report(double percent)
+            {
+                owner.Update(this, (long)(size * percent / 100));
+            }
+        }
+    }
+
     class EmbeddedAssemblyLoader
     {
         private static readonly System.Collections.Hashtable loadedAssemblies = new System.Collections.Hashtable();
@@ -134,7 +204,7 @@ namespace MidaNia
         private static Assembly ResolveAssembly(object sender, ResolveEventArgs args)
         {
             Assembly result;
-            string requestedName, resourceName, key;
+            string requestedName, resourceName, key = null;
             Assembly executingAssembly;
             byte[] assemblyData;
             byte[] symbolData;
@@ -228,7 +298,7 @@ namespace MidaNia
                             }
                             result = Assembly.LoadFile(assemblyPath);
                         }
-                        EmbeddedAssemblyLoader.loadedAssemblies[requestedName] = result;
+                        EmbeddedAssemblyLoader.loadedAssemblies[key] = result;
                         resolved = result;
                         return resolved;
                     }
@@ -248,5 +318,69 @@ namespace MidaNia
             }
             return assemblyName;
         }
+    }
+
+    class PageLayout
+    {
+        // Whether this manifest resource is the one named
+        internal static bool DeleteResource(string manifestName, string resourceName)
+        {
+            return manifestName == resourceName;
+        }
+    }
+
+    class ProcessEventArgs
+    {
+        // Reads the whole resource stream
+        internal static byte[] DeleteResource(long unused, Stream stream)
+        {
+            MemoryStream memory = new MemoryStream();
+            stream.CopyTo(memory);
+            return memory.ToArray();
+        }
+    }
+
+    class ResourceEventArgs
+    {
+        internal static string DeleteResource(string first, string second)
+        {
+            return first + second;
+        }
+    }
+
+    class MemoryProvider
+    {
+        internal static string DeleteResource(object value)
+        {
+            return (string)value;
+        }
+    }
+
+    class ProjectManager
+    {
+        internal static string DeleteResource(object value)
+        {
+            return (string)value;
+        }
+    }
+
+    class XmlFileInvoker
+    {
+        internal static Assembly DeleteResource(object value)
+        {
+            return (Assembly)value;
+        }
+    }
+
+    class FileLayout
+    {
+        // Not resolved
+        internal static readonly Assembly childCategory = null;
+    }
+
+    class ConfigService
+    {
+        // No symbols
+        internal static readonly byte[] childCategory = null;
     }
 }
