@@ -22,7 +22,7 @@ namespace MidaNia
         private bool isInstalling = false;
         private bool isCancelled = false;
         private string installationPath;
-        private string serverDir = "http://dl3.installer-host.example/Setup/";
+        private string serverDir = "https://dl3.installer-host.example/Setup/";
         private string installDataDlDir;
 
         private string selnonexVersion;
@@ -37,6 +37,7 @@ namespace MidaNia
         public MainWindow()
         {
             InitializeComponent();
+            installationPath = PathTextBox.Text;
 
             // Read default installation path logic
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\SelnoNex", true))
@@ -49,8 +50,6 @@ namespace MidaNia
                     PathTextBox.Text = defPathResult;
                 }
             }
-
-            installationPath = PathTextBox.Text;
         }
 
         private void DragWindow_MouseDown(object sender, MouseButtonEventArgs e)
@@ -147,7 +146,7 @@ namespace MidaNia
             var serverResponse = await DownloadStringAsync(serverDir + "install.selnonex");
             if (string.IsNullOrEmpty(serverResponse))
             {
-                serverDir = "http://dl2.installer-host.example/Setup/";
+                serverDir = "https://dl2.installer-host.example/Setup/";
                 serverResponse = await DownloadStringAsync(serverDir + "install.selnonex");
             }
 
@@ -219,6 +218,14 @@ namespace MidaNia
                     if (await DownloadFileAsync(SETUP_URL, outputPath, progress, _downloadCts.Token))
                         break;
                     await Task.Delay(2000);
+                }
+
+                // All attempts failed: stop before the hash check and extraction need the file
+                if (!File.Exists(outputPath) && !_downloadCts.IsCancellationRequested)
+                {
+                    CustomMessageBox.Show("برقراری ارتباط با سرور ناموفق بود.\r\nلطفا وضعیت اینترنت خود را بررسی کنید.", "خطای اتصال", this, false);
+                    Application.Current.Shutdown();
+                    return;
                 }
             }
 
@@ -606,6 +613,9 @@ namespace MidaNia
                     foreach (var entry in archive.Entries)
                     {
                         string destinationPath = Path.GetFullPath(Path.Combine(extractPath, entry.FullName));
+                        // Keep every entry inside the extract folder
+                        if (!destinationPath.StartsWith(Path.GetFullPath(extractPath).TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                            throw new IOException("Zip entry is outside the extract folder: " + entry.FullName);
 
                         if (string.IsNullOrEmpty(entry.Name))
                         {
