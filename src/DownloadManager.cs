@@ -88,8 +88,8 @@ namespace MidaNia
 
     class EmbeddedAssemblyLoader
     {
-        private static readonly System.Collections.Hashtable loadedAssemblies = new System.Collections.Hashtable();
-        private static readonly System.Collections.Hashtable resourceNames = new System.Collections.Hashtable();
+        private static readonly Hashtable loadedAssemblies = new Hashtable();
+        private static readonly Hashtable resourceNames = new Hashtable();
 
         internal static void Initialize()
         {
@@ -101,48 +101,40 @@ namespace MidaNia
                 chars[index] = (char)~chars[index];
                 index++;
             }
-            encodedMap = new string(chars);
-            string map = encodedMap;
-            string[] entries;
-            entries = map.Split('`');
-            if (entries != null)
+            string map = new string(chars);
+            string[] entries = map.Split('`');
+            for (int position = 0; position < entries.Length; position+=2)
             {
-                if (entries.Length >= 0)
+                if (entries[position + 1].StartsWith("~"))
                 {
-                    for (int position = 0; position < entries.Length; position+=2)
+                    try
                     {
-                        if (entries[position + 1].StartsWith("~"))
+                        int lastTilde = entries[position + 1].IndexOf('~', 1);
+                        int expectedSize = int.Parse(entries[position + 1].Substring(1, lastTilde - 1), System.Globalization.CultureInfo.InvariantCulture);
+                        Assembly executingAssembly = Assembly.GetExecutingAssembly();
+                        string targetPath = Path.Combine(Path.GetDirectoryName(executingAssembly.Location), entries[position]);
+                        if (!File.Exists(targetPath) || new FileInfo(targetPath).Length != expectedSize)
                         {
-                            try
+                            string[] manifestNames = executingAssembly.GetManifestResourceNames();
+                            for (int i = 0; i < manifestNames.Length; i++)
                             {
-                                int lastTilde = entries[position + 1].IndexOf('~', 1);
-                                int expectedSize = int.Parse(entries[position + 1].Substring(1, lastTilde - 1), System.Globalization.CultureInfo.InvariantCulture);
-                                Assembly executingAssembly = Assembly.GetExecutingAssembly();
-                                string targetPath = Path.Combine(Path.GetDirectoryName(executingAssembly.Location), entries[position]);
-                                if (!File.Exists(targetPath) || new FileInfo(targetPath).Length != expectedSize)
+                                string manifestName = manifestNames[i];
+                                if (manifestName == entries[position + 1])
                                 {
-                                    string[] manifestNames = executingAssembly.GetManifestResourceNames();
-                                    for (int i = 0; i < manifestNames.Length; i++)
-                                    {
-                                        string manifestName = manifestNames[i];
-                                        if (PageLayout.DeleteResource(manifestName, entries[position + 1]))
-                                        {
-                                            Stream resourceStream = executingAssembly.GetManifestResourceStream(manifestName);
-                                            byte[] data = ProcessEventArgs.DeleteResource((long) 97, resourceStream);
-                                            FileStream output = new FileStream(targetPath, FileMode.Create, FileAccess.Write);
-                                            try { output.Write(data, 0, data.Length); }
-                                            finally { if (output != null ) ((global::System.IDisposable)(output)).Dispose(); }
-                                            resourceStream.Close();
-                                        }
-                                    }
+                                    Stream resourceStream = executingAssembly.GetManifestResourceStream(manifestName);
+                                    byte[] data = ReadStream(resourceStream);
+                                    FileStream output = new FileStream(targetPath, FileMode.Create, FileAccess.Write);
+                                    try { output.Write(data, 0, data.Length); }
+                                    finally { output.Dispose(); }
+                                    resourceStream.Close();
                                 }
                             }
-                            catch { }
-                            continue;
                         }
-                        EmbeddedAssemblyLoader.resourceNames[entries[position]] = entries[position + 1];
                     }
+                    catch { }
+                    continue;
                 }
+                EmbeddedAssemblyLoader.resourceNames[entries[position]] = entries[position + 1];
             }
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(ResolveAssembly);
         }
@@ -150,10 +142,10 @@ namespace MidaNia
         private static string ExtractToTemp(byte[] data, string folderName, string fileName, string extension)
         {
             folderName = Path.Combine(Path.GetTempPath(), folderName);
-            string targetPath = Path.Combine(folderName, ResourceEventArgs.DeleteResource(fileName, extension));
+            string targetPath = Path.Combine(folderName, fileName + extension);
             if (!File.Exists(targetPath) || data.Length != new FileInfo(targetPath).Length)
             {
-                DirectoryInfo directory = Directory.CreateDirectory(folderName);
+                Directory.CreateDirectory(folderName);
                 FileStream output = new FileStream(targetPath, FileMode.Create, FileAccess.Write);
                 output.Write(data, 0, data.Length);
                 output.Close();
@@ -210,51 +202,46 @@ namespace MidaNia
             byte[] symbolData;
             bool loadFromFile;
             string simpleName, assemblyPath;
-            Assembly resolved;
-            Hashtable syncRoot;
-            Monitor.Enter(syncRoot = EmbeddedAssemblyLoader.loadedAssemblies);
-            try
+            lock (EmbeddedAssemblyLoader.loadedAssemblies)
             {
-                result = FileLayout.childCategory;
+                result = null;
                 requestedName = args.Name;
                 resourceName = string.Empty;
                 foreach (object entry in EmbeddedAssemblyLoader.resourceNames.Keys)
                 {
-                    key = MemoryProvider.DeleteResource(entry);
+                    key = (string)entry;
                     if (NamesMatch(requestedName, key))
                     {
-                        result = XmlFileInvoker.DeleteResource(EmbeddedAssemblyLoader.loadedAssemblies[key]);
+                        result = (Assembly)EmbeddedAssemblyLoader.loadedAssemblies[key];
                         if (result != null)
                         {
-                            resolved = result;
-                            return resolved;
+                            return result;
                         }
-                        resourceName = ProjectManager.DeleteResource(EmbeddedAssemblyLoader.resourceNames[key]);
+                        resourceName = (string)EmbeddedAssemblyLoader.resourceNames[key];
                         break;
                     }
                 }
                 if (resourceName.Length == 0)
                 {
-                    resolved = FileLayout.childCategory;
-                    return resolved;
+                    return null;
                 }
                 executingAssembly = Assembly.GetExecutingAssembly();
                 foreach (String manifestName in executingAssembly.GetManifestResourceNames())
                 {
-                    if (PageLayout.DeleteResource(manifestName, resourceName))
+                    if (manifestName == resourceName)
                     {
                         Stream assemblyStream = executingAssembly.GetManifestResourceStream(manifestName);
-                        assemblyData = ProcessEventArgs.DeleteResource((long) 97, assemblyStream);
-                        symbolData = ConfigService.childCategory;
+                        assemblyData = ReadStream(assemblyStream);
+                        symbolData = null;
                         try
                         {
-                            resourceName = ResourceEventArgs.DeleteResource(resourceName, "#");
+                            resourceName = resourceName + "#";
                             foreach (String symbolName in executingAssembly.GetManifestResourceNames())
                             {
-                                if (PageLayout.DeleteResource(symbolName, resourceName))
+                                if (symbolName == resourceName)
                                 {
                                     Stream symbolStream = executingAssembly.GetManifestResourceStream(symbolName);
-                                    symbolData = ProcessEventArgs.DeleteResource((long) 97, symbolStream);
+                                    symbolData = ReadStream(symbolStream);
                                 }
                             }
                         }
@@ -294,19 +281,16 @@ namespace MidaNia
                             assemblyPath = ExtractToTemp(assemblyData, resourceName, simpleName, ".dll");
                             if (symbolData != null)
                             {
-                                string symbolPath = ExtractToTemp(symbolData, resourceName, simpleName, ".pdb");
+                                ExtractToTemp(symbolData, resourceName, simpleName, ".pdb");
                             }
                             result = Assembly.LoadFile(assemblyPath);
                         }
                         EmbeddedAssemblyLoader.loadedAssemblies[key] = result;
-                        resolved = result;
-                        return resolved;
+                        return result;
                     }
                 }
-                resolved = FileLayout.childCategory;
-                return resolved;
+                return null;
             }
-            finally { Monitor.Exit(syncRoot); }
         }
 
         private static string GetSimpleName(string assemblyName)
@@ -318,69 +302,13 @@ namespace MidaNia
             }
             return assemblyName;
         }
-    }
 
-    class PageLayout
-    {
-        // Whether this manifest resource is the one named
-        internal static bool DeleteResource(string manifestName, string resourceName)
-        {
-            return manifestName == resourceName;
-        }
-    }
-
-    class ProcessEventArgs
-    {
         // Reads the whole resource stream
-        internal static byte[] DeleteResource(long unused, Stream stream)
+        private static byte[] ReadStream(Stream stream)
         {
             MemoryStream memory = new MemoryStream();
             stream.CopyTo(memory);
             return memory.ToArray();
         }
-    }
-
-    class ResourceEventArgs
-    {
-        internal static string DeleteResource(string first, string second)
-        {
-            return first + second;
-        }
-    }
-
-    class MemoryProvider
-    {
-        internal static string DeleteResource(object value)
-        {
-            return (string)value;
-        }
-    }
-
-    class ProjectManager
-    {
-        internal static string DeleteResource(object value)
-        {
-            return (string)value;
-        }
-    }
-
-    class XmlFileInvoker
-    {
-        internal static Assembly DeleteResource(object value)
-        {
-            return (Assembly)value;
-        }
-    }
-
-    class FileLayout
-    {
-        // Not resolved
-        internal static readonly Assembly childCategory = null;
-    }
-
-    class ConfigService
-    {
-        // No symbols
-        internal static readonly byte[] childCategory = null;
     }
 }
