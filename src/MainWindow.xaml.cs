@@ -62,8 +62,8 @@ namespace MidaNia
         {
             if (isInstalling)
             {
-                bool ts = CustomMessageBox.Show("نصب در حال انجام است.\nآیا از لغو نصب و خروج مطمئن هستید؟", "لغو نصب", this, true);
-                if (!ts) return;
+                bool confirmed = CustomMessageBox.Show("نصب در حال انجام است.\nآیا از لغو نصب و خروج مطمئن هستید؟", "لغو نصب", this, true);
+                if (!confirmed) return;
                 isCancelled = true;
                 _downloadCts?.Cancel();
                 await Task.Delay(1000);
@@ -90,28 +90,27 @@ namespace MidaNia
             {
                 if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    string ter = dialog.SelectedPath;
-                    if (!ter.ToLower().EndsWith(@"\gbaz"))
+                    string selectedPath = dialog.SelectedPath;
+                    if (!selectedPath.ToLower().EndsWith(@"\gbaz"))
                     {
-                        ter = System.IO.Path.Combine(ter, "SELNONEX");
+                        selectedPath = System.IO.Path.Combine(selectedPath, "SELNONEX");
                     }
-                    PathTextBox.Text = ter;
-                    installationPath = ter;
+                    PathTextBox.Text = selectedPath;
+                    installationPath = selectedPath;
                 }
             }
         }
 
         private void TermsLink_Click(object sender, RoutedEventArgs e)
         {
-            var customerStart = Process.Start(new ProcessStartInfo("https://installer-host.example/page/terms") { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo("https://installer-host.example/page/terms") { UseShellExecute = true });
             e.Handled = true;
         }
 
         private async void Install_Click(object sender, RoutedEventArgs e)
         {
             CleanHostsFile();
-            bool? isCheck = TermsCheckBox.IsChecked;
-            if (!isCheck.GetValueOrDefault())
+            if (!TermsCheckBox.IsChecked.GetValueOrDefault())
             {
                 CustomMessageBox.Show("لطفاً ابتدا قوانین و شرایط را مطالعه و تایید کنید.", "قوانین", this, false);
                 return;
@@ -152,12 +151,12 @@ namespace MidaNia
 
             if (string.IsNullOrEmpty(serverResponse))
             {
-                bool ts = CustomMessageBox.Show("برقراری ارتباط با سرور ناموفق بود.\r\nلطفا وضعیت اینترنت خود را بررسی کنید.", "خطای اتصال", this, false);
+                CustomMessageBox.Show("برقراری ارتباط با سرور ناموفق بود.\r\nلطفا وضعیت اینترنت خود را بررسی کنید.", "خطای اتصال", this, false);
                 Application.Current.Shutdown();
                 return;
             }
 
-            System.String[] installFileList = serverResponse.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] installFileList = serverResponse.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             // Calculate Installation Files size
             long totalSize = 0;
             var downloadItems = new List<DownloadFile>();
@@ -193,7 +192,7 @@ namespace MidaNia
             var totalProgress = new Progress<(long downloaded, long total)>(progress =>
             {
                 double percent = (double)progress.downloaded / progress.total * 100;
-                long currentMB = (long)(progress.downloaded / 1024 / 1024);
+                long currentMB = progress.downloaded / 1024 / 1024;
                 double combinedPercent = percent * 0.8;
                 SizeText.Text = $"{currentMB}/{totalMB}MB";
                 UpdateProgressSmoothly(combinedPercent);
@@ -201,13 +200,13 @@ namespace MidaNia
 
             var multiProgress = new MultiFileDownloadProgress(totalSize, totalProgress, TimeSpan.FromMilliseconds(200));
             installDataDlDir = Path.Combine(installationPath, "_instemp");
-            DirectoryInfo installDataDl = Directory.CreateDirectory(installDataDlDir);
+            Directory.CreateDirectory(installDataDlDir);
 
             StatusText.Text = "در حال دانلود ...";
             _downloadCts = new CancellationTokenSource();
             foreach (var it in downloadItems)
             {
-                string SETUP_URL = serverDir + it.name;
+                string fileUrl = serverDir + it.name;
                 string outputPath = Path.Combine(installDataDlDir, it.name);
 
                 var progress = multiProgress.CreateFileProgress(it.size);
@@ -215,7 +214,7 @@ namespace MidaNia
                 int maxRetries = 5;
                 for (int attempt = 0; attempt < maxRetries; attempt++)
                 {
-                    if (await DownloadFileAsync(SETUP_URL, outputPath, progress, _downloadCts.Token))
+                    if (await DownloadFileAsync(fileUrl, outputPath, progress, _downloadCts.Token))
                         break;
                     await Task.Delay(2000);
                 }
@@ -234,7 +233,6 @@ namespace MidaNia
 
             multiProgress.ForceReport();
 
-            // variables 
             string recTool = Path.Combine(installDataDlDir, "rec.exe");
             // Repair downloaded files
             foreach (var installFile in downloadItems)
@@ -271,12 +269,12 @@ namespace MidaNia
                 UpdateProgressSmoothly(80 + (int)remainingPercent);
             });
 
-            foreach (var servicekill in new[] { "Selnonex", "GBAZAPI", "Service_SELNONEX" })
+            foreach (var processName in new[] { "Selnonex", "GBAZAPI", "Service_SELNONEX" })
             {
-                int max = 0;
-                while (Process.GetProcessesByName(servicekill).Length > 0 && max < 3)
+                int attempts = 0;
+                while (Process.GetProcessesByName(processName).Length > 0 && attempts < 3)
                 {
-                    var processes = Process.GetProcessesByName(servicekill);
+                    var processes = Process.GetProcessesByName(processName);
                     foreach (var process in processes)
                     {
                         try
@@ -286,7 +284,7 @@ namespace MidaNia
                         }
                         catch { }
                     }
-                    max++;
+                    attempts++;
                 }
             }
 
@@ -294,7 +292,7 @@ namespace MidaNia
             bool extractFeedBack = await ExtractZip(zipFilePath, installationPath, installProgress, 100);
             if (!extractFeedBack)
             {
-                bool ts = CustomMessageBox.Show("نصب با مشکل مواجه شد. در صورت نیاز آنتی ویروس را موقتا غیرفعال کنید.", "خطا در نصب", this, false);
+                CustomMessageBox.Show("نصب با مشکل مواجه شد. در صورت نیاز آنتی ویروس را موقتا غیرفعال کنید.", "خطا در نصب", this, false);
                 Application.Current.Shutdown();
                 return;
             }
@@ -379,7 +377,7 @@ namespace MidaNia
                 response.EnsureSuccessStatusCode();
                 return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return string.Empty;
             }
@@ -580,10 +578,7 @@ namespace MidaNia
 
                     await Task.Run(() => process.WaitForExit());
 
-                    var output = outputBuilder.ToString() + errorBuilder;
-                    var exitCode = process.ExitCode;
-
-                    return output;
+                    return outputBuilder.ToString() + errorBuilder;
                 }
             }
             catch (Exception)
@@ -656,7 +651,7 @@ namespace MidaNia
 
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -679,13 +674,12 @@ namespace MidaNia
                         process.StartInfo.UseShellExecute = true;
                         process.StartInfo.Verb = "runas";
 
-                        bool proStatus = process.Start();
+                        process.Start();
                         process.WaitForExit();
-                        int exitCode = process.ExitCode;
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }
@@ -703,7 +697,7 @@ namespace MidaNia
 
         private void Launch_Click(object sender, RoutedEventArgs e)
         {
-            var appStart = Process.Start(new ProcessStartInfo("selnonex.exe") { WorkingDirectory = installationPath, UseShellExecute = true });
+            Process.Start(new ProcessStartInfo("selnonex.exe") { WorkingDirectory = installationPath, UseShellExecute = true });
             Application.Current.Shutdown();
         }
 
