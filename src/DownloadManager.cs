@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.IO;
-using System.Threading;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Windows;
